@@ -16,7 +16,7 @@ namespace BraroRix.Services
 {
     public partial class ProxyClient
     {
-        private async Task<ApiResponse<QuestionResponse>> GetStreamingQuestionResponseAsync(string question, bool useStar, object? context, string? programmingLanguage, string? questionType = null)
+        public async Task<ApiResponse<QuestionResponse>> GetStreamingQuestionResponseAsync(string question, bool useStar, object? context, string? programmingLanguage, string? questionType = null)
         {
             try
             {

@@ -6,6 +6,15 @@ using BraroRix.Services;
 namespace BraroRix.Helpers
 {
     /// <summary>
+    /// Kind of a segment of streaming markdown content
+    /// </summary>
+    public enum StreamingSegmentType
+    {
+        Text,
+        CodeBlock
+    }
+
+    /// <summary>
     /// Represents a segment of streaming markdown content
     /// </summary>
     public class StreamingSegment

@@ -11,14 +11,7 @@ using static BraroRix.Models.AppConfig;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Net;
-using NAudio.Wave;
-using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using System.Security.Cryptography;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
 
 
 namespace BraroRix.Services

@@ -1,0 +1,3 @@
+namespace OVRTypingExtensionShared.services
+{
+}

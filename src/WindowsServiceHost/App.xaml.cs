@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BraroRix
+{
+    public partial class App : Application
+    {
+    }
+}
