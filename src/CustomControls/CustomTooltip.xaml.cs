@@ -61,6 +61,7 @@ namespace BraroRix.CustomControls
                     _hideTimer.Stop();
                     Hide();
                 };
+                Loaded += (s, e) => _hideTimer.Start();
             }
         }
         
