@@ -132,7 +132,7 @@ namespace BraroRix.Services
                 // Not JSON, such as an HTML error page: the raw body becomes the error
             }
 
-            var error = envelope?["error"] ?? envelope?["message"];
+            var error = envelope?.Value<string>("error") ?? envelope?.Value<string>("message");
             if (response.IsSuccessStatusCode && envelope != null)
             {
                 result.Success = envelope["success"]?.Value<bool>() ?? true;
@@ -143,13 +143,13 @@ namespace BraroRix.Services
                 }
                 if (!result.Success)
                 {
-                    result.Error = error?.ToString() ?? content;
+                    result.Error = error ?? content;
                 }
             }
             else
             {
                 result.Success = false;
-                result.Error = error?.ToString() ?? content;
+                result.Error = error ?? content;
             }
 
             return result;
