@@ -36,6 +36,20 @@ namespace BraroRix
             Close();
         }
 
+        private void SettingsSubscriptionLink_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var settingsWindow = new SettingsPage(this, 2, true, true);
+                settingsWindow.Show();
+                this.Hide();
+            }
+            catch (Exception ex)
+            {
+                NotificationService.ShowError($"Error opening settings: {ex.Message}", "Error");
+            }
+        }
+
         private async void ContinueButton_Click(object sender, RoutedEventArgs e)
         {
             if (DisplayListBox.SelectedIndex < 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using BraroRix.Base;
@@ -100,7 +101,8 @@ namespace BraroRix
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            if (_showOwnerOnClose)
+            // The owner may have closed meanwhile (a hidden SubscriptionPage goes on polling); a closed window cannot be shown
+            if (_showOwnerOnClose && Application.Current.Windows.OfType<Window>().Contains(_owner))
             {
                 _owner?.Show();
             }

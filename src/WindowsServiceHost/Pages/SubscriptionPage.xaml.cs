@@ -894,6 +894,7 @@ namespace BraroRix
 
                 await Task.Delay(3000);
             }
+            if (attempts < maxAttempts) return;
 
             _isPolling = false;
             await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -1192,6 +1193,7 @@ namespace BraroRix
 
                 await Task.Delay(2000);
             }
+            if (attempts < maxAttempts) return;
 
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
