@@ -83,7 +83,7 @@ namespace BraroRix.CustomControls
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             var okButtonText = OkButton.Content?.ToString() ?? "OK";
-            Result = okButtonText == "Yes" || okButtonText == "Confirm" ? MessageBoxResult.Yes : MessageBoxResult.OK;
+            Result = okButtonText == "Yes" || okButtonText == "Confirm" || CancelButton.Content?.ToString() == "No" ? MessageBoxResult.Yes : MessageBoxResult.OK;
             try
             {
                 DialogResult = true;

@@ -25,7 +25,7 @@ namespace BraroRix.Helpers
             RegexOptions.IgnoreCase);
         private static readonly Regex VbScriptProtocolPattern = new Regex(@"vbscript\s*:", 
             RegexOptions.IgnoreCase);
-        private static readonly Regex OnEventPattern = new Regex(@"on\w+\s*=", 
+        private static readonly Regex OnEventPattern = new Regex(@"\bon\w+\s*=", 
             RegexOptions.IgnoreCase);
 
         /// <summary>

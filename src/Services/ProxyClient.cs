@@ -163,6 +163,8 @@ namespace BraroRix.Services
                                                 questionResponse.RequestId = parsedResponse.RequestId;
                                                 questionResponse.Question = parsedResponse.Question;
                                                 questionResponse.Answer = parsedResponse.Answer ?? "";
+                                                if (fullResponse.Length == 0)
+                                                    fullResponse.Append(questionResponse.Answer);
                                                 questionResponse.DetectedQuestion = parsedResponse.DetectedQuestion;
                                                 questionResponse.QuestionType = parsedResponse.QuestionType;
                                                 questionResponse.QuestionLanguage = parsedResponse.QuestionLanguage;

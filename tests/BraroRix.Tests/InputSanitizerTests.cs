@@ -14,6 +14,7 @@ namespace BraroRix.Tests
             var result = InputSanitizer.SanitizeChatMessage(input);
 
             Assert.Equal("Use <b>bold</b> and  run() run ,AAAA <div go()>x</div>", result);
+            Assert.Equal("if condition = true", InputSanitizer.SanitizeChatMessage("if condition = true"));
         }
 
         [Fact]

@@ -863,6 +863,12 @@ namespace BraroRix.CustomControls
                             targetElement.RaiseEvent(previewArgs);
                             targetElement.RaiseEvent(directArgs);
 
+                            // Only a left button release clicks a button
+                            if (button != MouseButton.Left)
+                            {
+                                return;
+                            }
+
                             // Manually raise Click event on Button or ToggleButton to ensure they trigger their Click handlers
                             var plainButton = hitElement as System.Windows.Controls.Button ?? FindAncestorOfType<System.Windows.Controls.Button>(hitElement);
                             if (plainButton != null)
@@ -883,7 +889,7 @@ namespace BraroRix.CustomControls
                             var toggleButton = hitElement as System.Windows.Controls.Primitives.ToggleButton ?? FindAncestorOfType<System.Windows.Controls.Primitives.ToggleButton>(hitElement);
                             if (toggleButton != null)
                             {
-                                toggleButton.IsChecked = !(toggleButton.IsChecked ?? false);
+                                toggleButton.IsChecked = toggleButton is System.Windows.Controls.RadioButton || !(toggleButton.IsChecked ?? false);
                                 toggleButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, toggleButton));
                             }
                         }

@@ -32,6 +32,7 @@ namespace BraroRix.Base
         public void ShowAt(double left, double top)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
+            _skipAutoCentering = true;
             Left = left;
             Top = top;
             Show();

@@ -35,8 +35,8 @@ namespace BraroRix.Converters
 
         private void ProcessMarkdownLine(string text, List<Inline> inlines)
         {
-            // Regex to match **text**, `code`, and regular text
-            var pattern = @"(\*\*.*?\*\*|`.*?`|[^*`]+)";
+            // Regex to match **text**, `code`, regular text, and a lone * or ` as regular text
+            var pattern = @"(\*\*.*?\*\*|`.*?`|[^*`]+|[*`])";
             var matches = Regex.Matches(text, pattern);
 
             foreach (Match match in matches)

@@ -80,8 +80,8 @@ namespace BraroRix.Formatters
 
         private static void ProcessLineWithMixedMarkdown(string line, TextBlock textBlock, bool isDark)
         {
-            // Regex to match **text**, `code`, and regular text
-            var pattern = @"(\*\*.*?\*\*|`.*?`|[^*`]+)";
+            // Regex to match **text**, `code`, regular text, and a lone * or ` as regular text
+            var pattern = @"(\*\*.*?\*\*|`.*?`|[^*`]+|[*`])";
             var matches = Regex.Matches(line, pattern);
 
             foreach (Match match in matches)
