@@ -168,9 +168,9 @@ namespace BraroRix.Helpers
             text = Regex.Replace(text, @"\\min", "min");
             text = Regex.Replace(text, @"\\in", "∈");
             text = Regex.Replace(text, @"\\notin", "∉");
-            text = Regex.Replace(text, @"\\subset", "⊂");
+            text = Regex.Replace(text, @"\\subset(?!eq)", "⊂");
             text = Regex.Replace(text, @"\\subseteq", "⊆");
-            text = Regex.Replace(text, @"\\supset", "⊃");
+            text = Regex.Replace(text, @"\\supset(?!eq)", "⊃");
             text = Regex.Replace(text, @"\\supseteq", "⊇");
             text = Regex.Replace(text, @"\\cap", "∩");
             text = Regex.Replace(text, @"\\cup", "∪");
@@ -262,7 +262,7 @@ namespace BraroRix.Helpers
    try
    {
         // First, handle code blocks separately to extract both language and content
-     string codeBlockPattern = @"```\s*(\w*)\s*\r?\n(.*?)\r?\n\s*```\r?\n?";
+     string codeBlockPattern = @"```[ \t]*([\w#+]*)[ \t]*\r?\n(.*?)\r?\n\s*```\r?\n?";
          var codeBlockMatches = Regex.Matches(text, codeBlockPattern, RegexOptions.Singleline);
         
       // Replace code blocks with placeholders and store them with language
@@ -285,7 +285,7 @@ var block = codeBlocks[i];
         }
 
     // Now handle other patterns (LaTeX, bold, inline code)
-   string pattern = @"(<<<CODE_BLOCK_\d+>>>|\\\(.*?\\\)|\\\[.*?\\\]|\$\$.*?\$\$|\$(?!\$).*?(?<!\$)\$|\*\*.*?\*\*|`.*?`|[^*`<\\$]+|<(?!<<)|\\(?!\(|\[)|\$(?!\$))";
+   string pattern = @"(<<<CODE_BLOCK_\d+>>>|\\\(.*?\\\)|\\\[.*?\\\]|\$\$.*?\$\$|\$(?!\$).*?(?<!\$)\$|\*\*.*?\*\*|`.*?`|[^*`<\\$]+|<(?!<<)|\\(?!\(|\[)|\$(?!\$)|[*`])";
        MatchCollection matches = Regex.Matches(processedText, pattern, RegexOptions.Singleline);
             
     // Process each match
@@ -768,6 +768,7 @@ compareLang == "general" ||
           {
    run.FontFamily = new FontFamily("Consolas, Courier New, monospace");
          }
+  paragraph.Inlines.Remove(inline);
   textBlock.Inlines.Add(inline);
     }
         }
@@ -880,7 +881,7 @@ compareLang == "general" ||
             var codeBlocks = new List<CodeBlock>();
             // Pattern to match code blocks with optional language
             // Supports both ```language\ncode``` and ``` \ncode``` (with space after backticks)
-            string codeBlockPattern = @"```(\w+)?\s*\n(.*?)\n```";
+            string codeBlockPattern = @"```([\w#+]+)?\s*\n(.*?)\n```";
             
             var matches = Regex.Matches(markdownText, codeBlockPattern, RegexOptions.Singleline);
             
