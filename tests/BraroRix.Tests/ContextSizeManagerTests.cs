@@ -47,7 +47,7 @@ namespace BraroRix.Tests
             // Whole entries are the newest ones, in order; only the oldest kept one may be truncated
             var whole = kept.OfType<JObject>().ToList();
             Assert.Equal(history.Skip(20 - whole.Count), whole);
-            Assert.True(whole.Sum(e => _manager.EstimateTokenCount(e)) <= 3000 - 2000);
+            Assert.True(whole.Sum(e => _manager.EstimateTokenCount(e)) <= 3000 - ContextSizeManager.TokenLimits.RESERVED_OUTPUT);
             if (kept.First() is Dictionary<string, object> truncated)
             {
                 Assert.EndsWith("...", (string)truncated["content"]);

@@ -68,7 +68,7 @@ namespace BraroRix.Services
                     .Count;
             int spaceCount = text.Count(c => c == ' ');
 
-            return (int)(wordCount + specialCharCount / 2 + spaceCount / 4);
+            return wordCount + specialCharCount / 2 + spaceCount / 4;
         }
 
         public int EstimateTokenCount(object obj)
@@ -80,10 +80,7 @@ namespace BraroRix.Services
 
             try
             {
-                var json =
-                    JsonConvert.SerializeObject(obj, Formatting.None);
-
-                return EstimateTokenCount(json);
+                return EstimateTokenCount(JsonConvert.SerializeObject(obj, Formatting.None));
             }
             catch
             {
@@ -91,19 +88,19 @@ namespace BraroRix.Services
             }
         }
 
-        public object OptimizeContext(object context, int maxTokens = 8000)
+        public object OptimizeContext(object context, int maxTokens = TokenLimits.DEFAULT_CONTEXT)
         {
             try {
                 if (context == null) {
                     return null;
                 }
-                dynamic optimized = context;
+                dynamic contextData = context;
                 var optimizedDict =
                     new Dictionary<string, object>();
-                int availableTokens = maxTokens - 2000;
+                int availableTokens = maxTokens - TokenLimits.RESERVED_OUTPUT;
                 int tokenCount = 0;
                 var criticalSections =
-                    GetCriticalSections(optimized);
+                    GetCriticalSections(contextData);
                 foreach (var item in criticalSections)
                 {
                     optimizedDict[item.Key] = item.Value;
@@ -113,7 +110,7 @@ namespace BraroRix.Services
 
                 if (tokenCount < availableTokens * 0.6) {
                     var highPrioritySections =
-                        GetHighPrioritySections(optimized);
+                        GetHighPrioritySections(contextData);
                     foreach (var item in highPrioritySections)
                     {
                         var itemTokens =
@@ -130,7 +127,7 @@ namespace BraroRix.Services
 
                 if (tokenCount < availableTokens * 0.9)
                 {
-                    var optimizedHistory = GetOptimizedConversationHistory(optimized, availableTokens - tokenCount);
+                    var optimizedHistory = GetOptimizedConversationHistory(contextData, availableTokens - tokenCount);
                     if (optimizedHistory != null)
                     {
                         optimizedDict["conversationHistory"] = optimizedHistory;
@@ -297,7 +294,7 @@ namespace BraroRix.Services
                 var sections =
                     new List<object>();
                 int totalTokens = 0;
-                string[] array = new string[]
+                string[] sectionNames = new string[]
                 {
                     "sessionId",
                     "interviewContext",
@@ -306,9 +303,9 @@ namespace BraroRix.Services
                     "priorityContext",
                     "statistics"
                 };
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < sectionNames.Length; i++)
                 {
-                    string section = array[i];
+                    string section = sectionNames[i];
                     try
                     {
                         var sectionValue =
@@ -388,22 +385,19 @@ namespace BraroRix.Services
         {
             var recommendations =
                 new List<string>();
-            if (totalTokens > 8000)
+            if (totalTokens > TokenLimits.DEFAULT_CONTEXT)
             {
                 recommendations.Add(
-                    $"Context size ({totalTokens} tokens) exceeds recommended limit ({8000})");
+                    $"Context size ({totalTokens} tokens) exceeds recommended limit ({TokenLimits.DEFAULT_CONTEXT})");
             }
 
-            if (totalTokens > 16385)
+            if (totalTokens > TokenLimits.GPT35_TURBO)
             {
                 recommendations.Add(
                     "Context too large for GPT-3.5 Turbo");
             }
 
-            object[] param = sections
-                .Take(3)
-                .ToArray();
-            foreach (var section in param) {
+            foreach (var section in sections.Take(3)) {
                 if (((dynamic)section).tokens > 1000) {
                     recommendations.Add(
                         string.Format(
@@ -424,7 +418,7 @@ namespace BraroRix.Services
             int modelLimit =
                 GetModelTokenLimit(modelName);
             int safetyBuffer =
-                2000;
+                TokenLimits.RESERVED_OUTPUT;
             return estimatedTokens <=
                 modelLimit - safetyBuffer;
         }
@@ -434,13 +428,13 @@ namespace BraroRix.Services
             return modelName.ToLower()
                 switch
                 {
-                    "gpt-4-turbo" => 128000,
-                    "gpt-4" => 8192,
-                    "gpt-3.5-turbo" => 16385,
-                    "claude-3-opus" => 200000,
-                    "claude-3-sonnet" => 200000,
-                    "claude-3-haiku" => 200000,
-                    _ => 8000
+                    "gpt-4-turbo" => TokenLimits.GPT4_TURBO,
+                    "gpt-4" => TokenLimits.GPT4,
+                    "gpt-3.5-turbo" => TokenLimits.GPT35_TURBO,
+                    "claude-3-opus" => TokenLimits.CLAUDE_3_OPUS,
+                    "claude-3-sonnet" => TokenLimits.CLAUDE_3_SONNET,
+                    "claude-3-haiku" => TokenLimits.CLAUDE_3_HAIKU,
+                    _ => TokenLimits.DEFAULT_CONTEXT
                 };
         }
     }
