@@ -21,13 +21,13 @@ namespace BraroRix.Converters
 
             string role = values[0].ToString();
             bool showInterviewer = true;
-            bool showAnalysis = true;
+            bool showInterviewee = true;
 
             if (values[1] != null && values[1] != DependencyProperty.UnsetValue && values[1] is bool)
                 showInterviewer = (bool)values[1];
 
             if (values[2] != null && values[2] != DependencyProperty.UnsetValue && values[2] is bool)
-                showAnalysis = (bool)values[2];
+                showInterviewee = (bool)values[2];
 
             // Always show AI messages
             if (role == "AI")
@@ -37,8 +37,8 @@ namespace BraroRix.Converters
             if (role == "Interviewer" && !showInterviewer)
                 return Visibility.Collapsed;
 
-            // Interviewee messages - show/hide based on analysis flag
-            if (role == "Interviewee" && !showAnalysis)
+            // Interviewee messages - show/hide based on flag
+            if (role == "Interviewee" && !showInterviewee)
                 return Visibility.Collapsed;
 
             return Visibility.Visible;

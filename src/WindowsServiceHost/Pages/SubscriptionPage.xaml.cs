@@ -97,8 +97,7 @@ namespace BraroRix
                 if (plansResponse.Success && plansResponse.Data != null)
                 {
                     _availablePlans = plansResponse.Data.Where(p => p.IsActive).ToArray();
-                    bool shouldShowDemo = ShouldShowDemoCard();
-                    this.Width = shouldShowDemo ? 1100 : 950;
+                    this.Width = ShouldShowDemoCard() ? 1100 : 950;
                     RecenterWindow();
                     this.Opacity = 1;
                     PopulateSubscriptionCards();
@@ -225,15 +224,15 @@ namespace BraroRix
                     })
                     .ToArray();
 
-                var starterPlans = sortedByCategory.Take(3).ToArray();
+                var displayedPlans = sortedByCategory.Take(3).ToArray();
 
-                for (int i = 0; i < starterPlans.Length; i++)
+                for (int i = 0; i < displayedPlans.Length; i++)
                 {
-                    var plan = starterPlans[i];
+                    var plan = displayedPlans[i];
                     int columnIndex = i + demoOffset;
                     
                     bool isFirstCard = (i == 0 && !showDemoCard);
-                    bool isLastCard = (i == starterPlans.Length - 1);
+                    bool isLastCard = (i == displayedPlans.Length - 1);
 
                     var card = CreatePlanCard(plan, columnIndex, isFirstCard, isLastCard);
                     System.Windows.Controls.Grid.SetColumn(card, columnIndex);
