@@ -82,8 +82,7 @@ namespace BraroRix
 
         private void NavigateToLogin()
         {
-            var loginPage = new LoginPage();
-            loginPage.Show();
+            new LoginPage().Show();
             this.Close();
         }
 
@@ -105,8 +104,7 @@ namespace BraroRix
                 if (response.Success)
                 {
                     // Show success message
-                    var message = "Password reset instructions have been sent to your email. Please check your inbox.";
-                    NotificationService.ShowSuccess(message, "Reset Password");
+                    NotificationService.ShowSuccess("Password reset instructions have been sent to your email. Please check your inbox.", "Reset Password");
                     
                     // Navigate back to login page after successful reset
                     NavigateToLogin();

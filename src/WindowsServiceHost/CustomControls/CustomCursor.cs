@@ -26,8 +26,7 @@ namespace BraroRix.CustomControls
             {
                 // Always try to find the element under the cursor, not just when window moving
                 Point cursorPos = _lastKnownPosition;
-                System.Windows.UIElement? hitTestElement = VisualTreeHelper.HitTest(_parentWindow, cursorPos)?.VisualHit as System.Windows.UIElement;
-                FrameworkElement? hitElement = hitTestElement as FrameworkElement;
+                FrameworkElement? hitElement = VisualTreeHelper.HitTest(_parentWindow, cursorPos)?.VisualHit as FrameworkElement;
                 FrameworkElement? hitParent = hitElement != null ? VisualTreeHelper.GetParent(hitElement) as FrameworkElement : null;
 
                 // Check for context menu - but don't reject the click if no element is found
@@ -85,8 +84,7 @@ namespace BraroRix.CustomControls
                                                 Math.Max(0, Math.Min(window.ActualHeight - 1, popupPos.Y + offset.Y))
                                             );
                                             
-                                            var popupHitTest = VisualTreeHelper.HitTest(window, testPos);
-                                            var popupHitElement = popupHitTest?.VisualHit as FrameworkElement;
+                                            var popupHitElement = VisualTreeHelper.HitTest(window, testPos)?.VisualHit as FrameworkElement;
                                             
                                             if (popupHitElement != null)
                                             {
@@ -591,7 +589,7 @@ namespace BraroRix.CustomControls
                                 }
                                 else
                                 {
-                                    if (hitElement is System.Windows.Controls.RichTextBox || FindAncestorOfType<System.Windows.Controls.RichTextBox>(hitElement) is System.Windows.Controls.RichTextBox rtbParent)
+                                    if (hitElement is System.Windows.Controls.RichTextBox || FindAncestorOfType<System.Windows.Controls.RichTextBox>(hitElement) != null)
                                     {
                                         System.Windows.Controls.RichTextBox rtb = hitElement as System.Windows.Controls.RichTextBox ?? FindAncestorOfType<System.Windows.Controls.RichTextBox>(hitElement);
                                         AddDebugMessage($"Handling RichTextBox click for {rtb.Name}");
@@ -601,7 +599,7 @@ namespace BraroRix.CustomControls
                                         Keyboard.Focus(rtb); // Explicitly set keyboard focus
                                         return;
                                     }
-                                    else if (hitElement is System.Windows.Controls.Primitives.TextBoxBase || FindAncestorOfType<System.Windows.Controls.Primitives.TextBoxBase>(hitElement) is System.Windows.Controls.Primitives.TextBoxBase tbBaseParent)
+                                    else if (hitElement is System.Windows.Controls.Primitives.TextBoxBase || FindAncestorOfType<System.Windows.Controls.Primitives.TextBoxBase>(hitElement) != null)
                                     {
                                         System.Windows.Controls.Primitives.TextBoxBase tbBase = hitElement as System.Windows.Controls.Primitives.TextBoxBase ?? FindAncestorOfType<System.Windows.Controls.Primitives.TextBoxBase>(hitElement);
                                         AddDebugMessage($"Handling TextBoxBase click for {tbBase.Name}");
@@ -770,8 +768,7 @@ namespace BraroRix.CustomControls
                                     {
                                         // Raise the Click event which should trigger the context menu handler
                                         AddDebugMessage($"Triggering Click event for menu item: {menuItemForUp.Header}");
-                                        var clickArgs = new RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent, menuItemForUp);
-                                        menuItemForUp.RaiseEvent(clickArgs);
+                                        menuItemForUp.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.MenuItem.ClickEvent, menuItemForUp));
                                         AddDebugMessage($"Click event raised for: {menuItemForUp.Header}");
                                         actionExecuted = true;
                                     }

@@ -835,7 +835,7 @@ compareLang == "general" ||
             var trimmed = language.Trim();
             var lower = trimmed.ToLower();
 
-            string normalized = lower switch
+            return lower switch
             {
                 "cpp" or "c++" => "C++",
                 "cs" or "c#" or "csharp" => "C#",
@@ -864,8 +864,6 @@ compareLang == "general" ||
                 // Anything else: capitalize the first letter
                 _ => char.ToUpper(lower[0]) + lower.Substring(1)
             };
-
-            return normalized;
         }
 
         /// <summary>

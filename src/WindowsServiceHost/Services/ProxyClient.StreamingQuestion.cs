@@ -151,9 +151,8 @@ namespace BraroRix.Services
                                         
                                         try
                                         {
-                                            var responseStr = responseJson.ToString();
-                                            LogStreamingMessage($"[Streaming] About to parse JSON: {responseStr.Substring(0, Math.Min(200, responseStr.Length))}...");
-                                            var parsedResponse = JsonConvert.DeserializeObject<QuestionResponse>(responseStr);
+                                            LogStreamingMessage($"[Streaming] About to parse JSON: {responseJson.Substring(0, Math.Min(200, responseJson.Length))}...");
+                                            var parsedResponse = JsonConvert.DeserializeObject<QuestionResponse>(responseJson);
                                             if (parsedResponse != null)
                                             {
                                                 LogStreamingMessage($"[Streaming] Parsed response - RequiresClarification: {parsedResponse.RequiresClarification}, ClarifyingQuestions: {parsedResponse.ClarifyingQuestions?.Count ?? 0}");

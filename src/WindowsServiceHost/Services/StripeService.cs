@@ -131,10 +131,9 @@ namespace BraroRix.Services
                 };
 
                 var paymentMethod = await paymentMethodService.CreateAsync(paymentMethodOptions);
-                var paymentMethodId = paymentMethod.Id;
 
                 // Create subscription through server
-                var subscriptionResponse = await _proxyClient.CreateSubscriptionAsync(planId, paymentMethodId);
+                var subscriptionResponse = await _proxyClient.CreateSubscriptionAsync(planId, paymentMethod.Id);
 
                 if (!subscriptionResponse.Success)
                 {
