@@ -21,7 +21,7 @@ namespace BraroRix
             EmailTextBox.Text = _settingsService.GetRememberedEmail() ?? string.Empty;
             PasswordInput.KeyDown += (s, e) =>
             {
-                if (e.Key == Key.Enter)
+                if (e.Key == Key.Enter && LoginButton.IsEnabled)
                 {
                     LoginButton_Click(s, e);
                 }

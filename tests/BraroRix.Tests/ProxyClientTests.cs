@@ -117,6 +117,7 @@ namespace BraroRix.Tests
             var failedSetup = await stripe.ProcessPaymentAsync("4242424242424242", 12, nextYear, "123", "Platinum");
             Assert.False(failedSetup.Success);
             Assert.Equal("PLAN_NOT_FOUND", failedSetup.Error);
+            Assert.Equal(254.99m, stripe.GetPlanPrice("yearly"));
         }
 
         [Fact]

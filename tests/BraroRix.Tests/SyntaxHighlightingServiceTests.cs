@@ -41,6 +41,8 @@ namespace BraroRix.Tests
             }
 
             Assert.Equal(new[] { ("echo $HOME # home", "plain") }, SyntaxHighlightingService.Tokenize("echo $HOME # home", "Bash"));
+            Assert.DoesNotContain(SyntaxHighlightingService.Tokenize("fn f<'a>(s: &'a str) {}", "rust"), t => t.Kind == "string");
+            Assert.Contains(SyntaxHighlightingService.Tokenize("s := `a\\` + 42", "go"), t => t.Kind == "number");
         }
     }
 }

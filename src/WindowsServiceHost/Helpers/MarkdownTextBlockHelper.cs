@@ -579,7 +579,7 @@ var btn = s as Button;
  if (btn?.Tag is string codeText)
       {
  Clipboard.SetText(codeText);
-          var originalContent = btn.Content;
+          var originalContent = "📋";
   btn.Content = "✓";
               btn.Foreground = new SolidColorBrush(Color.FromRgb(0, 255, 0));
   
@@ -1167,7 +1167,7 @@ compareLang == "general" ||
                 }
 
                 // Extract complete code block content
-                var extractedCode = streamingText.Substring(langEnd + 1, codeEnd - langEnd - 1);
+                var extractedCode = streamingText.Substring(langEnd + 1, Math.Max(0, codeEnd - langEnd - 1));
                 
                 var completeCodeBlock = new CodeBlock(language, extractedCode);
                 completeCodeBlock.IsComplete = true;

@@ -644,6 +644,7 @@ namespace BraroRix.Services
             try
             {
                 var form = customForm ?? new MultipartFormDataContent();
+                using var ownForm = customForm == null ? form : null;
                 
                 // Only process the file if we're not using a custom form
                 if (customForm == null)
@@ -680,7 +681,7 @@ namespace BraroRix.Services
                     }
                 }
 
-                var response = await _httpClient.PostAsync(
+                using var response = await _httpClient.PostAsync(
                     $"{_baseUrl}/api/interview/context/upload", form);
 
                 var content = await response.Content.ReadAsStringAsync();

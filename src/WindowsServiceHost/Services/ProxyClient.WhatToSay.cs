@@ -368,7 +368,7 @@ namespace BraroRix.Services
                                 case "error":
                                     var error = (string)chunkData.error;
                                     onError?.Invoke(error);
-                                    break;
+                                    return new ApiResponse<WhatToSayResponse> { Success = false, Error = error, StatusCode = response.StatusCode };
 
                                 case "chunk":
                                     var newContent = (string)chunkData.content;

@@ -285,7 +285,7 @@ namespace BraroRix.Services
         {
             "trial" => 0.00m,
             "monthly" => 29.99m,
-            "yearly" => 254.9915m,
+            "yearly" => 254.99m,
             _ => throw new ArgumentException($"Unknown plan: {planName}")
         };
 

@@ -159,7 +159,7 @@ namespace BraroRix.Services
                 }
                 else if (spec.Quotes.IndexOf(c) >= 0 && !IsRustLifetime(code, i, language))
                 {
-                    i = ScanString(code, i, c == '`', !(c == '`' && language == "Go"));
+                    i = ScanString(code, i, c == '`', !(c == '`' && string.Equals(language, "Go", StringComparison.OrdinalIgnoreCase)));
                     kind = "string";
                 }
                 else if (char.IsDigit(c))
@@ -229,7 +229,7 @@ namespace BraroRix.Services
         // A Rust quote starts a char literal ('a', '\n') only; otherwise it marks a lifetime such as 'a
         private static bool IsRustLifetime(string code, int index, string language)
         {
-            return language == "Rust" && code[index] == '\''
+            return string.Equals(language, "Rust", StringComparison.OrdinalIgnoreCase) && code[index] == '\''
                 && !(index + 1 < code.Length && code[index + 1] == '\\')
                 && !(index + 2 < code.Length && code[index + 2] == '\'');
         }
