@@ -262,7 +262,7 @@ namespace BraroRix.Helpers
    try
    {
         // First, handle code blocks separately to extract both language and content
-     string codeBlockPattern = @"```[ \t]*([\w#+]*)[ \t]*\r?\n(.*?)\r?\n\s*```\r?\n?";
+     string codeBlockPattern = @"```[ \t]*([\w#+.-]*)[ \t]*\r?\n(.*?)\r?\n\s*```\r?\n?";
          var codeBlockMatches = Regex.Matches(text, codeBlockPattern, RegexOptions.Singleline);
         
       // Replace code blocks with placeholders and store them with language
@@ -285,7 +285,7 @@ var block = codeBlocks[i];
         }
 
     // Now handle other patterns (LaTeX, bold, inline code)
-   string pattern = @"(<<<CODE_BLOCK_\d+>>>|\\\(.*?\\\)|\\\[.*?\\\]|\$\$.*?\$\$|\$(?!\$).*?(?<!\$)\$|\*\*.*?\*\*|`.*?`|[^*`<\\$]+|<(?!<<)|\\(?!\(|\[)|\$(?!\$)|[*`])";
+   string pattern = @"(<<<CODE_BLOCK_\d+>>>|\\\(.*?\\\)|\\\[.*?\\\]|\$\$.*?\$\$|\$(?!\$).*?(?<!\$)\$|\*\*[^\n]*?\*\*|`[^\n]*?`|[^*`<\\$]+|<(?!<<)|\\(?!\(|\[)|\$(?!\$)|[*`])";
        MatchCollection matches = Regex.Matches(processedText, pattern, RegexOptions.Singleline);
             
     // Process each match
@@ -879,7 +879,7 @@ compareLang == "general" ||
             var codeBlocks = new List<CodeBlock>();
             // Pattern to match code blocks with optional language
             // Supports both ```language\ncode``` and ``` \ncode``` (with space after backticks)
-            string codeBlockPattern = @"```([\w#+]+)?\s*\n(.*?)\n```";
+            string codeBlockPattern = @"```([\w#+.-]+)?\s*\n(.*?)\n```";
             
             var matches = Regex.Matches(markdownText, codeBlockPattern, RegexOptions.Singleline);
             
@@ -1130,8 +1130,9 @@ compareLang == "general" ||
                     language = "text";
                 }
 
-                // Find code block end (\n``` marker)
-                var codeEnd = streamingText.IndexOf("\n```", langEnd);
+                // Find code block end (\n``` marker, possibly indented)
+                var closingFence = new Regex(@"\n[ \t]*```").Match(streamingText, langEnd);
+                var codeEnd = closingFence.Success ? closingFence.Index : -1;
                 if (codeEnd == -1)
                 {
                     // Code block is still streaming
@@ -1175,7 +1176,7 @@ compareLang == "general" ||
                 result.InterspersedSegments.Add(ContentSegment.CreateCodeBlock(completeCodeBlock));
 
                 // Move past the code block
-                pos = codeEnd + 4; // Skip past \n```
+                pos = codeEnd + closingFence.Length; // Skip past \n```
 
                 // Skip any whitespace/newlines after code block
                 if (pos < streamingText.Length && streamingText[pos] == '\r') pos++;
